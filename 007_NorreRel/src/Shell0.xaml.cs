@@ -1,0 +1,44 @@
+using Prism.Mef;
+using Prism.Modularity;
+using Prism.Regions;
+
+using System.Windows;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using MahApps.Metro.Controls;
+using Prism.Mvvm;
+using Infrastructure;
+
+namespace NorreRel
+{
+    /// <summary>
+    /// Interaction logic for Shell0.xaml
+    /// </summary>
+    [Export]
+    [PartCreationPolicy(CreationPolicy.Shared)]
+    public partial class Shell0
+    {
+        /// <summary>
+        /// Filled by MEF after construction, so it is still null inside the constructor.
+        /// </summary>
+        [Import]
+        IRegionManager regionManager;
+
+        public Shell0()
+        {
+            InitializeComponent();
+
+            // Close the app when the shell is closed.
+            this.Closed += (s, e) => Application.Current.Shutdown();
+        }
+
+        /// <summary>
+        /// Shell0 does not declare IPartImportsSatisfiedNotification, so nothing in this code calls
+        /// this method.
+        /// </summary>
+        public void OnImportsSatisfied()
+        {
+            RegionManager.SetRegionManager(this, regionManager);
+        }
+    }
+}
