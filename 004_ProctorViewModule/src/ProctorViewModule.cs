@@ -208,10 +208,12 @@ namespace ProctorViewModule
 
             this.DoTogglePlaybackTargetContour = new DelegateCommand(() =>
             {
+                this.Recordingservice.TogglePlaybackTargetContour();
             });
 
             this.DoTogglePlaybackPitchContour = new DelegateCommand(() =>
             {
+                this.Recordingservice.TogglePlaybackPitchContour();
             });
         }
 
