@@ -341,8 +341,8 @@ namespace RecordingService
 
 		public void TogglePlayback()
 		{
-			if (Playback){LoggingService.LogMessage(2, (DateTime.Now - StartTime).TotalMilliseconds, "Playback Turned on");} 
-			else {LoggingService.LogMessage(2, (DateTime.Now - StartTime).TotalMilliseconds, "Playback Turned off");}
+			if (Playback){LoggingService.LogMessage(2, (DateTime.Now - StartTime).TotalMilliseconds, "Playback Turned off");} 
+			else {LoggingService.LogMessage(2, (DateTime.Now - StartTime).TotalMilliseconds, "Playback Turned on");}
 			Playback = !Playback;
 		}
 
@@ -375,6 +375,7 @@ namespace RecordingService
 				if (AvailableTasks.Count == 1) { return false; }
 				AvailableTasks.Remove(task);
 			}
+			else { AvailableTasks.Add(task); }
 			return true;
 		}
 		private void ResetCounter()
