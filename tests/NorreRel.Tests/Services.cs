@@ -42,6 +42,14 @@ namespace NorreRel.Tests
                 return reader.ReadToEnd().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        /// <summary>
+        /// The messages of a subject's first events file, without its header and times.
+        /// </summary>
+        public static string[] Events(int subject)
+        {
+            return Lines(subject, "1-events.csv").Skip(1).Select(line => line.Substring(line.IndexOf(", ") + 2)).ToArray();
+        }
+
         public static float[] Tone(double hertz, int sampleRate, int count)
         {
             return Enumerable.Range(0, count).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * hertz * i / sampleRate))).ToArray();

@@ -37,23 +37,18 @@ namespace NorreRel.Tests
                 Assert.True(recording.ToggleTask(other));
         }
 
-        private string[] RunSession(int subject)
+        private string[] RunSession(int subject, Action duringSession = null)
         {
             recording.GetSubjectID().Value = subject;
             recording.Start(44100, 20);
+            duringSession?.Invoke();
             var clock = Stopwatch.StartNew();
             while (!recording.GetStartButtonEnabled().Value)
             {
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(40), "the session did not end");
                 Thread.Sleep(100);
             }
-            return Events(subject);
-        }
-
-        private static string[] Events(int subject)
-        {
-            return Services.Lines(subject, "1-events.csv").Skip(1).Select(line => line.Substring(line.IndexOf(", ") + 2))
-                .Where(message => message != "500ms timestamps").ToArray();
+            return Services.Events(subject).Where(message => message != "500ms timestamps").ToArray();
         }
 
         [Fact]
@@ -96,20 +91,13 @@ namespace NorreRel.Tests
         public void PlaybackTurnedOnInASessionIsPlayedAndTheSessionStillEnds()
         {
             KeepOnly(5);
-            recording.GetSubjectID().Value = 23;
-            recording.Start(44100, 20);
-            recording.TogglePlayback();
-            var clock = Stopwatch.StartNew();
-            while (!recording.GetStartButtonEnabled().Value)
-            {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(40), "the session did not end");
-                Thread.Sleep(100);
-            }
+
+            var events = RunSession(23, recording.TogglePlayback);
 
             Assert.Equal(new[]
             {
                 "Recording Started", "Playback Turned on", "Task Started", "Task 5 - Up and down Plateau", "Task Finished", "Playback Started"
-            }, Events(23));
+            }, events);
         }
     }
 }

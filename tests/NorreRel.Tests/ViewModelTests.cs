@@ -1,5 +1,4 @@
 using System.ComponentModel.Composition.Hosting;
-using System.Linq;
 using Infrastructure;
 using NAudio.Wave;
 using PatientViewModule;
@@ -23,7 +22,7 @@ namespace NorreRel.Tests
         private string[] Events(int subject)
         {
             container.GetExportedValue<ILoggingService>().DisposeLogs();
-            return Services.Lines(subject, "1-events.csv").Skip(1).Select(line => line.Substring(line.IndexOf(", ") + 2)).ToArray();
+            return Services.Events(subject);
         }
 
         [Fact]
