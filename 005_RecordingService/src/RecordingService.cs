@@ -464,7 +464,6 @@ namespace RecordingService
 		{
 			PostPlaybackRandomizedDelayTimer.Stop();
 			DisposePlayback();
-			CheckFinished();
 		}
 
 		private void StopTimers()
@@ -578,13 +577,11 @@ namespace RecordingService
 		{
 			PitchDetectionTimer.Stop();
 			SetAnnotationText("");
+			SetUpPitchForTask();
 			LoggingService.LogMessage(3, (DateTime.Now - StartTime).TotalMilliseconds, BasePitch.ToString("0.0000") + "," + UpPitch.ToString("0.0000") + "," + DownPitch.ToString("0.0000"));
 			// Marks the moment the target appears. The task number, the 500 ms pulses, 255 at the
 			// end and 200 at playback mark the other events.
 			TTLService.Send(6);
-			// Logging above records the previous trial's pitches, because they are recomputed
-			// here.
-			SetUpPitchForTask();
 			if (CurrentTask == 1) 
 			{
 				LoggingService.LogMessage(2, (DateTime.Now - StartTime).TotalMilliseconds, "Task 1 - Flat");
@@ -643,7 +640,7 @@ namespace RecordingService
 		}
 		/// <summary>
 		/// Parameterless overload used as the HighPrecisionTimer callback. It shows one stored
-		/// detection per tick until the list is empty, then clears the plot.
+		/// detection per tick until the list is empty, then stops and clears the plot.
 		/// </summary>
 		private void PlayBackPitchReconstructionTimerElapsed()
 		{
@@ -651,7 +648,7 @@ namespace RecordingService
 			{
 				if (ReplayPitchPoints.Count == 0)
 				{
-					PlayBackPitchReconstructionTimer.Stop();
+					this.HighPrecisionTimer.Stop();
 					var (Target, Upper, Lower, RecordedPlots) = GetPlotComponents();
 					Target.Points.Clear();
 					RecordedPlots.Points.Clear();
@@ -714,13 +711,17 @@ namespace RecordingService
 		// Respond to WaveIn events to get us audio - for persisting to disk and for pitch detection
 		void WaveSourceDataAvailable(object sender, WaveInEventArgs e)
 		{
+			// The file and the pitch detection take only the recorded bytes, as playback does below.
+			var recorded = new byte[e.BytesRecorded];
+			Array.Copy(e.Buffer, recorded, e.BytesRecorded);
 			// Save the audio sample
-			LoggingService.SaveAudio(e.Buffer);
+			LoggingService.SaveAudio(recorded);
 			//Convert and get pitch.
-			var data = ConvertByteArrayToFloatArray(e.Buffer);
+			var data = ConvertByteArrayToFloatArray(recorded);
 			this.CurrentPitch = YinPitchDetectionService.GetPitch(data, this.SampleRate, 0.2f);
 			LoggingService.LogMessage(1, (DateTime.Now - StartTime).TotalMilliseconds, this.CurrentPitch.ToString("0.0000"));
 			//if Patient is on a task and Visuals is on
+			lock (_lock)
 			if (OnTask && Visuals)
 			{
 				//Get Plot points from plot model
@@ -953,6 +954,7 @@ namespace RecordingService
 			WaveSource.BufferMilliseconds = 1000 / PitchDetectionFrequency;
 			WaveSource.DataAvailable += WaveSourceDataAvailable;
 			WaveSource.RecordingStopped += WaveSourceRecordingStopped;
+			WaveOut?.Dispose();
 			WaveOut = new WaveOutEvent();
 			LoggingService.InitializeLoggingService(SubjectID.Value, WaveSource.WaveFormat);
 			InitializeTimers();
@@ -962,9 +964,9 @@ namespace RecordingService
 			PlaybackBufferedWaveProvider = new BufferedWaveProvider(this.WaveSource.WaveFormat) { DiscardOnBufferOverflow = true };
 			try
 			{
+				this.WaveSource.StartRecording();
 				//Count Down for First Task
 				SetCountDown();
-				this.WaveSource.StartRecording();
 				// Reset after recording starts, so logged times count from the first captured
 				// audio.
 				StartTime = DateTime.Now;
@@ -974,6 +976,10 @@ namespace RecordingService
 			{
 				MessageBox.Show("Microphone is not connected");
 				LoggingService.DisposeWaveFile();
+				WaveSource.Dispose();
+				WaveSource = null;
+				StartButtonEnabled.Value = true;
+				StopButtonEnabled.Value = false;
 			}
 		}
 		//Called by view - used in case subject wants to terminate experiment early
@@ -981,11 +987,21 @@ namespace RecordingService
 		{
 			//Clear Data
 			var (Target, GradingTop, GradingBottom, PitchPoints) = GetPlotComponents();
-			Target.Points.Clear();
-			PitchPoints.Points.Clear();
-			GradingBottom.Points.Clear();
-			GradingTop.Points.Clear();
-			ReplayPitchPoints.Clear();
+			lock (_lock)
+			{
+				OnTask = false;
+				Target.Points.Clear();
+				PitchPoints.Points.Clear();
+				GradingBottom.Points.Clear();
+				GradingTop.Points.Clear();
+				ReplayPitchPoints.Clear();
+				PatientPitchPoints.Clear();
+				//Reset patient recording annotations
+				while (PatientViewPlotModel.Annotations.Count > 2)
+				{
+					PatientViewPlotModel.Annotations.RemoveAt(2);
+				}
+			}
 			//reset buttons
 			StartButtonEnabled.Value = true;
 			StopButtonEnabled.Value = false;

@@ -14,5 +14,7 @@ namespace NAudio.Wave
         public void Play() { }
 
         public void Stop() { }
+
+        public void Dispose() { }
     }
 }

@@ -70,21 +70,33 @@ namespace NorreRel.Tests
         }
 
         [Fact]
-        public void StopEndsTheSessionAndClosesItsFiles()
+        public void StopEndsTheSessionAndClosesItsFilesAndTheNextStartBeginsClean()
         {
+            KeepOnly(2);
+            recording.SetGuidance(2);
             recording.GetSubjectID().Value = 22;
             recording.Start(44100, 20);
-            // Mid-task: the target is drawn 2.5 s in and the task ends 6 s in.
-            Thread.Sleep(3500);
+            // Mid-task: the target is drawn 2.5 s in, the held 150 Hz falls below the rising
+            // target's band from about 3.2 s (dense arrows), and the task ends 6 s in.
+            Thread.Sleep(4000);
+            var model = recording.GetPatientViewPlotModel();
+            Assert.True(model.Annotations.Count > 2);
 
             recording.Stop();
             Thread.Sleep(500);
 
             Assert.True(recording.GetStartButtonEnabled().Value);
             Assert.False(recording.GetStopButtonEnabled().Value);
-            Assert.Empty(recording.GetPatientViewPlotModel().Series.OfType<OxyPlot.Series.LineSeries>().SelectMany(s => s.Points));
+            Assert.Empty(model.Series.OfType<OxyPlot.Series.LineSeries>().SelectMany(s => s.Points));
+            Assert.Equal(2, model.Annotations.Count);
             foreach (var file in new[] { "1.wav", "1-events.csv", "1-pitch.csv" })
                 new FileStream($"AudioFiles/22/{file}", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
+            // The countdown of the next session draws no pitch.
+            recording.Start(44100, 20);
+            Thread.Sleep(500);
+            Assert.Empty(((OxyPlot.Series.ScatterSeries)model.Series[3]).Points);
+            recording.Stop();
         }
 
         [Fact]
