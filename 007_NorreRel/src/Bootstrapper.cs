@@ -94,7 +94,7 @@ namespace NorreRel
 
             // Shell1 is shown first, so Shell0 ends up activated on top.
             ShowAtScreen(shell1, 1);
-            ShowAtScreen(shell0, 1);
+            ShowAtScreen(shell0, 0);
             
         }
 
@@ -110,10 +110,9 @@ namespace NorreRel
                 s = screens[0];
 
             w.WindowStartupLocation = WindowStartupLocation.Manual;
-            // Both windows are placed at the top-left of the primary screen's coordinates; the
-            // chosen screen is not applied.
-            w.Top = 0;
-            w.Left = 0;
+            // Each window is placed at the top-left of its screen's working area.
+            w.Top = s.WorkingArea.Top;
+            w.Left = s.WorkingArea.Left;
 
             w.Show();
         }

@@ -16,7 +16,7 @@ namespace NorreRel
     /// </summary>
     [Export]
     [PartCreationPolicy(CreationPolicy.Shared)]
-    public partial class Shell0
+    public partial class Shell0 : IPartImportsSatisfiedNotification
     {
         /// <summary>
         /// Filled by MEF after construction, so it is still null inside the constructor.
@@ -33,8 +33,8 @@ namespace NorreRel
         }
 
         /// <summary>
-        /// Shell0 does not declare IPartImportsSatisfiedNotification, so nothing in this code calls
-        /// this method.
+        /// Runs once MEF has filled the imports, so the region manager is non-null here and regions
+        /// in this window can resolve.
         /// </summary>
         public void OnImportsSatisfied()
         {
