@@ -49,7 +49,7 @@ namespace LoggingService
             var target1 = new FileTarget("target1") { FileName = $"{folder}{i}-pitch.csv", Layout = "${message}" };
             var target2 = new FileTarget("target2") { FileName = $"{folder}{i}-events.csv", Layout = "${message}" };
             var target3 = new FileTarget("target3") { FileName = $"{folder}{i}-TargetPitch.csv", Layout = "${message}" };
-            var target4 = new FileTarget("target3") { FileName = $"{folder}{i}-TargetContour.csv", Layout = "${message}" };
+            var target4 = new FileTarget("target4") { FileName = $"{folder}{i}-TargetContour.csv", Layout = "${message}" };
 
             config.AddTarget(target1);
             config.AddTarget(target2);
