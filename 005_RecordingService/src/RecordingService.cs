@@ -711,7 +711,7 @@ namespace RecordingService
 		// Respond to WaveIn events to get us audio - for persisting to disk and for pitch detection
 		void WaveSourceDataAvailable(object sender, WaveInEventArgs e)
 		{
-			// The file and the pitch detection take only the recorded bytes, as playback does below.
+			// Only BytesRecorded bytes are valid; the rest of e.Buffer can hold stale data.
 			var recorded = new byte[e.BytesRecorded];
 			Array.Copy(e.Buffer, recorded, e.BytesRecorded);
 			// Save the audio sample
@@ -900,10 +900,7 @@ namespace RecordingService
 			if (PlaybackRecording && Playback)
 			{
 				//Playback Raw Signal
-				var bufferSize = new byte[e.BytesRecorded];
-				// Only BytesRecorded bytes are valid; the rest of e.Buffer can hold stale data.
-				Array.Copy(e.Buffer, bufferSize, e.BytesRecorded);
-				PlaybackBufferedWaveProvider.AddSamples(bufferSize, 0, bufferSize.Length);
+				PlaybackBufferedWaveProvider.AddSamples(recorded, 0, recorded.Length);
 			}
 		}
 
