@@ -83,7 +83,7 @@ namespace ProctorViewModule
 
         /// <summary>
         /// Runs once MEF has filled the imported services. Setup cannot go in the constructor
-        /// because Recordingservice and TTLService are still null there. Every Initialize step
+        /// because RecordingService and TTLService are still null there. Every Initialize step
         /// reads from a service, so each one depends on the imports being set.
         /// </summary>
         public void OnImportsSatisfied()
@@ -130,25 +130,25 @@ namespace ProctorViewModule
                 {
                     // Take the number portion of the pitch detection string and pass it to the recording service
                     // as the detection frequency
-                    Recordingservice.Start(Int32.Parse(this.SelectedSampleRate), Int32.Parse(new String(this.SelectedPitchDetectionRate.Take(2).ToArray())));
+                    RecordingService.Start(Int32.Parse(this.SelectedSampleRate), Int32.Parse(new String(this.SelectedPitchDetectionRate.Take(2).ToArray())));
                 }
              });
 
             this.DoStopRecording = new DelegateCommand(() =>
             {
-                Recordingservice.Stop();
+                RecordingService.Stop();
             });
 
             // These are assigned after the commands are created but within the same
             // OnImportsSatisfied pass, so bindings see them once the view attaches.
-            this.StartButtonEnabled = this.Recordingservice.GetStartButtonEnabled();
-            this.StopButtonEnabled = this.Recordingservice.GetStopButtonEnabled();
+            this.StartButtonEnabled = this.RecordingService.GetStartButtonEnabled();
+            this.StopButtonEnabled = this.RecordingService.GetStopButtonEnabled();
         }
 
 
 
         [Import]
-        private IRecordingService Recordingservice;
+        private IRecordingService RecordingService;
 
         public ReactiveProperty<int> SubjectID { get; set; }
         public ReactiveProperty<int> NumberOfTrials { get; set; }
@@ -171,21 +171,21 @@ namespace ProctorViewModule
         /// </summary>
         private void InitializeExperimentParameters()
         {
-            this.Cents = this.Recordingservice.GetCents();
-            this.YMax = this.Recordingservice.GetYMax();
-            this.YMin = this.Recordingservice.GetYMin();
-            this.CountDown = this.Recordingservice.GetCountDown();
-            this.SubjectID = this.Recordingservice.GetSubjectID();
-            this.NumberOfTrials = this.Recordingservice.GetNumberOfTrials();
-            this.GradingThreshold = this.Recordingservice.GetGradingThreshold();
-            this.PlaybackTargetContourIsChecked = this.Recordingservice.GetPlaybackTargetContour();
-            this.PlaybackPitchContourIsChecked = this.Recordingservice.GetPlaybackPitchContour();
+            this.Cents = this.RecordingService.GetCents();
+            this.YMax = this.RecordingService.GetYMax();
+            this.YMin = this.RecordingService.GetYMin();
+            this.CountDown = this.RecordingService.GetCountDown();
+            this.SubjectID = this.RecordingService.GetSubjectID();
+            this.NumberOfTrials = this.RecordingService.GetNumberOfTrials();
+            this.GradingThreshold = this.RecordingService.GetGradingThreshold();
+            this.PlaybackTargetContourIsChecked = this.RecordingService.GetPlaybackTargetContour();
+            this.PlaybackPitchContourIsChecked = this.RecordingService.GetPlaybackPitchContour();
 
             this.DoChangeYRange = new DelegateCommand(() =>
             {
                 // The Y range is sent as a pair, so changing YMax or YMin alone has no effect
                 // until this command runs.
-                this.Recordingservice.ChangeYRange(this.YMax.Value, this.YMin.Value);
+                this.RecordingService.ChangeYRange(this.YMax.Value, this.YMin.Value);
             });
 
             // The label and flag are flipped here, and the service then toggles on its own. The
@@ -203,17 +203,17 @@ namespace ProctorViewModule
                     this.PlaybackButtonLabel.Value = "OFF";
                     this.PlaybackEnabled.Value = false;
                 }
-                this.Recordingservice.TogglePlayback();
+                this.RecordingService.TogglePlayback();
             });
 
             this.DoTogglePlaybackTargetContour = new DelegateCommand(() =>
             {
-                this.Recordingservice.TogglePlaybackTargetContour();
+                this.RecordingService.TogglePlaybackTargetContour();
             });
 
             this.DoTogglePlaybackPitchContour = new DelegateCommand(() =>
             {
-                this.Recordingservice.TogglePlaybackPitchContour();
+                this.RecordingService.TogglePlaybackPitchContour();
             });
         }
 
@@ -281,7 +281,7 @@ namespace ProctorViewModule
             // exclusive.
             this.DoSetNoGuidance = new DelegateCommand(() =>
             {
-                Recordingservice.SetGuidance(1);
+                RecordingService.SetGuidance(1);
                 this.NoGuidanceChecked.Value = true;
                 this.DenseGuidanceChecked.Value = false;
                 this.SparseGuidanceChecked.Value = false;
@@ -289,7 +289,7 @@ namespace ProctorViewModule
 
             this.DoSetDenseArrowGuidance = new DelegateCommand(() =>
             {
-                Recordingservice.SetGuidance(2);
+                RecordingService.SetGuidance(2);
                 this.NoGuidanceChecked.Value = false;
                 this.DenseGuidanceChecked.Value = true;
                 this.SparseGuidanceChecked.Value = false;
@@ -297,7 +297,7 @@ namespace ProctorViewModule
 
             this.DoSetSparseArrowGuidance = new DelegateCommand(() =>
             {
-                Recordingservice.SetGuidance(3);
+                RecordingService.SetGuidance(3);
                 this.NoGuidanceChecked.Value = false;
                 this.DenseGuidanceChecked.Value = false;
                 this.SparseGuidanceChecked.Value = true;
@@ -318,7 +318,7 @@ namespace ProctorViewModule
                     this.VisualsButtonLabel.Value = "On";
                     this.VisualButtonChecked.Value = true;
                 }
-                Recordingservice.ToggleVisuals();
+                RecordingService.ToggleVisuals();
             });
 
             // The randomized delay starts "Off" with its flag false, and works as a blind toggle
@@ -335,11 +335,11 @@ namespace ProctorViewModule
                     this.RandomizeButtonLabel.Value = "On";
                     this.RandomizedButtonChecked.Value = true;
                 }
-                Recordingservice.ToggleRandomizedDelay();
+                RecordingService.ToggleRandomizedDelay();
             });
 
-            this.GuidanceButtonEndabled = this.Recordingservice.GetGuidanceButtonEnabled();
-            this.PlaybackButtonEnabled = this.Recordingservice.GetPlaybackButtonEnabled();
+            this.GuidanceButtonEndabled = this.RecordingService.GetGuidanceButtonEnabled();
+            this.PlaybackButtonEnabled = this.RecordingService.GetPlaybackButtonEnabled();
         }
 
         public ReactiveProperty<int> Task1Counter { get; set; }
@@ -353,7 +353,7 @@ namespace ProctorViewModule
             get { return this._Task1Enabled; }
             set
             {
-                if (this.Recordingservice.ToggleTask(1))
+                if (this.RecordingService.ToggleTask(1))
                 {
                     this._Task1Enabled = value;
                     // With no argument, the caller name is used as the property name, so this
@@ -382,7 +382,7 @@ namespace ProctorViewModule
             this.Task1PlotModel.PlotAreaBorderThickness = new OxyThickness(0);
             this.Task1PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, IsAxisVisible=false });
             this.Task1PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, IsAxisVisible = false });
-            this.Task1Counter = this.Recordingservice.GetTask1Counter();
+            this.Task1Counter = this.RecordingService.GetTask1Counter();
         }
 
         public ReactiveProperty<int> Task2Counter { get; set; }
@@ -391,7 +391,7 @@ namespace ProctorViewModule
             get { return this._Task2Enabled; }
             set
             {
-                if (this.Recordingservice.ToggleTask(2))
+                if (this.RecordingService.ToggleTask(2))
                 {
                     this._Task2Enabled = value;
                     RaisePropertyChanged();
@@ -415,7 +415,7 @@ namespace ProctorViewModule
             this.Task2PlotModel.PlotAreaBorderThickness = new OxyThickness(0);
             this.Task2PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, IsAxisVisible = false });
             this.Task2PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, IsAxisVisible = false });
-            this.Task2Counter = this.Recordingservice.GetTask2Counter();
+            this.Task2Counter = this.RecordingService.GetTask2Counter();
         }
 
         public ReactiveProperty<int> Task3Counter { get; set; }
@@ -425,7 +425,7 @@ namespace ProctorViewModule
             get { return this._Task3Enabled; }
             set
             {
-                if (this.Recordingservice.ToggleTask(3))
+                if (this.RecordingService.ToggleTask(3))
                 {
                     this._Task3Enabled = value;
                     RaisePropertyChanged();
@@ -445,10 +445,10 @@ namespace ProctorViewModule
             this.Task3PlotModel.PlotAreaBorderThickness = new OxyThickness(0);
             this.Task3PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, IsAxisVisible = false });
             this.Task3PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, IsAxisVisible = false });
-            this.Task3Counter = this.Recordingservice.GetTask3Counter();
+            this.Task3Counter = this.RecordingService.GetTask3Counter();
             // The invert flag is the service's own property, so toggling it in the panel acts
             // directly on how task 3 is run.
-            this.InvertTask3 = this.Recordingservice.GetInvertTask3();
+            this.InvertTask3 = this.RecordingService.GetInvertTask3();
         }
 
         public ReactiveProperty<int> Task4Counter { get; set; }
@@ -457,7 +457,7 @@ namespace ProctorViewModule
             get { return this._Task4Enabled; }
             set
             {
-                if (this.Recordingservice.ToggleTask(4))
+                if (this.RecordingService.ToggleTask(4))
                 {
                     this._Task4Enabled = value;
                     RaisePropertyChanged();
@@ -481,7 +481,7 @@ namespace ProctorViewModule
             this.Task4PlotModel.PlotAreaBorderThickness = new OxyThickness(0);
             this.Task4PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, IsAxisVisible = false });
             this.Task4PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, IsAxisVisible = false });
-            this.Task4Counter = this.Recordingservice.GetTask4Counter();
+            this.Task4Counter = this.RecordingService.GetTask4Counter();
         }
 
         public ReactiveProperty<int> Task5Counter { get; set; }
@@ -491,7 +491,7 @@ namespace ProctorViewModule
             get { return this._Task5Enabled; }
             set
             {
-                if (this.Recordingservice.ToggleTask(5))
+                if (this.RecordingService.ToggleTask(5))
                 {
                     this._Task5Enabled = value;
                     RaisePropertyChanged();
@@ -517,8 +517,8 @@ namespace ProctorViewModule
             this.Task5PlotModel.PlotAreaBorderThickness = new OxyThickness(0);
             this.Task5PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, IsAxisVisible = false });
             this.Task5PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, IsAxisVisible = false });
-            this.Task5Counter = this.Recordingservice.GetTask5Counter();
-            this.InvertTask5 = this.Recordingservice.GetInvertTask5();
+            this.Task5Counter = this.RecordingService.GetTask5Counter();
+            this.InvertTask5 = this.RecordingService.GetInvertTask5();
         }
 
 
