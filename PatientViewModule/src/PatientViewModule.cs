@@ -4,6 +4,7 @@ using Prism.Regions;
 using System;
 using System.ComponentModel.Composition;
 using Prism.Mef;
+using Infrastructure;
 
 namespace PatientViewModule
 {
@@ -20,7 +21,7 @@ namespace PatientViewModule
         {
             // Navigates by the contract name "PatientView", which must match the view's Export
             // name or navigation finds no view.
-            RegionManager.RequestNavigate("Shell1", new Uri("/PatientView", UriKind.Relative));
+            RegionManager.RequestNavigate(RegionDefines.Shell1, new Uri("/PatientView", UriKind.Relative));
         }
     }
 }

@@ -25,9 +25,9 @@ namespace ProctorViewModule
         public void Initialize()
         {
             // The view must already be registered under the "ProctorView" contract, because the
-            // relative URI is resolved by name against the container; "Shell0" has to match a
-            // region name declared in the shell.
-            RegionManager.RequestNavigate("Shell0", new Uri("/ProctorView", UriKind.Relative));
+            // relative URI is resolved by name against the container; the region name has to match
+            // one declared in the shell.
+            RegionManager.RequestNavigate(RegionDefines.Shell0, new Uri("/ProctorView", UriKind.Relative));
         }
 
         /// <summary>
