@@ -194,7 +194,7 @@ namespace RecordingService
 		//Set the Dynamic prompt text
 		private void SetListenAnnotation(string text)
 		{
-			((this.PatientViewPlotModel.Annotations[1] as DisplayTextAnnotation)).Text = text;
+			(this.PatientViewPlotModel.Annotations[1] as DisplayTextAnnotation).Text = text;
 			this.PatientViewPlotModel.InvalidatePlot(true);
 		}
 		//Set the Countdown text
@@ -290,7 +290,7 @@ namespace RecordingService
 			// again. Inverted, it goes to DownPitch instead of UpPitch. The argument a is not
 			// read.
 			Func<double, double, double> UpDownPlateau = (x, a) => x <= 0 ? BasePitch : x < 10 ? BasePitch : x < 30 ? !InvertTask5.Value ? (UpPitch - BasePitch) / 20 * (x - 10) + BasePitch : -((BasePitch - DownPitch) / 20 * (x - 10)) + BasePitch : x < 40 ? !InvertTask5.Value ? UpPitch : DownPitch : x < 60 ? !InvertTask5.Value ? -((UpPitch - BasePitch) / 20 * (x - 40)) + UpPitch : ((BasePitch - DownPitch) / 20 * (x - 40)) + DownPitch : BasePitch;
-			return new FunctionSeries(x => UpDownPlateau(x, (double)UpPitch), -30, 70, 0.1)
+			return new FunctionSeries(x => UpDownPlateau(x, UpPitch), -30, 70, 0.1)
 				.Points.Select(p => p.Y).ToList();
 		}
 
@@ -782,9 +782,7 @@ namespace RecordingService
 					{
 						case 2:
 						case 4:
-							// The (int) cast makes fractional multiples round down, so with 3.5 *
-							// 15 the check is against 52.
-							if (PatientPitchPoints.Count == (int)(2 * PitchDetectionFrequency) || PatientPitchPoints.Count == (int)(3 * PitchDetectionFrequency))
+							if (PatientPitchPoints.Count == 2 * PitchDetectionFrequency || PatientPitchPoints.Count == 3 * PitchDetectionFrequency)
 							{
 								if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
 								{
@@ -819,7 +817,7 @@ namespace RecordingService
 							}
 							break;
 						case 3:
-							if (PatientPitchPoints.Count == (int)(2 * PitchDetectionFrequency) || PatientPitchPoints.Count == (int)(3 * PitchDetectionFrequency) || PatientPitchPoints.Count == (int)(4 * PitchDetectionFrequency))
+							if (PatientPitchPoints.Count == 2 * PitchDetectionFrequency || PatientPitchPoints.Count == 3 * PitchDetectionFrequency || PatientPitchPoints.Count == 4 * PitchDetectionFrequency)
 							{
 								if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
 								{
@@ -854,6 +852,8 @@ namespace RecordingService
 							}
 							break;
 						case 5:
+							// The (int) cast makes fractional multiples round down, so with 3.5 *
+							// 15 the check is against 52.
 							if (PatientPitchPoints.Count == 2 * PitchDetectionFrequency || PatientPitchPoints.Count == 3 * PitchDetectionFrequency || PatientPitchPoints.Count == (int)(3.5 * PitchDetectionFrequency) || PatientPitchPoints.Count == (int)(4.5 * PitchDetectionFrequency))
 							{
 								if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
