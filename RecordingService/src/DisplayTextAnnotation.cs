@@ -19,13 +19,13 @@ namespace RecordingService
 
             // The offset is added to the plot area's edges, so X = 10 on a plot area whose left
             // edge is at 60 draws the text at 70.
-            double verticalPosition = base.PlotModel.PlotArea.Left + this.X;
+            double horizontalPosition = base.PlotModel.PlotArea.Left + this.X;
             // 表示位置プロットエリアの最左端
-            double horizontalPosition = base.PlotModel.PlotArea.Top + this.Y;
+            double verticalPosition = base.PlotModel.PlotArea.Top + this.Y;
             // 表示位置プロットエリアの最上端
 
             rc.DrawMultilineText(                       // テキストの描画
-                new ScreenPoint(verticalPosition, horizontalPosition),
+                new ScreenPoint(horizontalPosition, verticalPosition),
                                                         // テキストの表示位置
                 Text,                                   // テキスト
                 base.TextColor,                         // 表示色
