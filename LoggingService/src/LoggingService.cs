@@ -98,7 +98,7 @@ namespace LoggingService
 
         public void LogTargetContour(string message)
         {
-            Logger4.Info($"{message}");
+            Logger4.Info(message);
         }
 
         public void DisposeWaveFile()

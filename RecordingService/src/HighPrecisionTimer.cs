@@ -46,7 +46,7 @@ namespace RecordingService
             {
                 _externalAction?.Invoke();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any exception from the action stops the timer rather than escaping into the
                 // native callback thread.

@@ -43,7 +43,7 @@ namespace TTLService
                 MessageBox.Show("TTL Connection established.", "Alert", MessageBoxButton.OK,
                     MessageBoxImage.Asterisk);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 MessageBox.Show("Unable to open the selected port.", "Alert", MessageBoxButton.OK,
                     MessageBoxImage.Hand);
