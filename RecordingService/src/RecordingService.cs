@@ -167,18 +167,18 @@ namespace RecordingService
 				Title = "Voice Pitch Target"
 			};
 			this.PatientViewPlotModel.Series.Add(TargetContour);
-			LineSeries GradingTop = new LineSeries
+			LineSeries GradingBottom = new LineSeries
 			{
 				Color = OxyColors.Blue,
 				LegendKey = "legend",
 				Title = "Grading Boundary"
 			};
-			this.PatientViewPlotModel.Series.Add(GradingTop);
-			LineSeries GradingBottom = new LineSeries
+			this.PatientViewPlotModel.Series.Add(GradingBottom);
+			LineSeries GradingTop = new LineSeries
 			{
 				Color = OxyColors.Blue
 			};
-			this.PatientViewPlotModel.Series.Add(GradingBottom);
+			this.PatientViewPlotModel.Series.Add(GradingTop);
 			ScatterSeries PitchPlot = new ScatterSeries()
 			{
 				LegendKey = "legend",
@@ -220,19 +220,19 @@ namespace RecordingService
 				// Series indices follow the order in InitializePatientView: 0 target, 1 and 2
 				// band, 3 detected pitch.
 				var TargetContour = this.PatientViewPlotModel.Series[0] as LineSeries;
-				var GradingTop = this.PatientViewPlotModel.Series[1] as LineSeries;
-				var GradingBottom = this.PatientViewPlotModel.Series[2] as LineSeries;
+				var GradingBottom = this.PatientViewPlotModel.Series[1] as LineSeries;
+				var GradingTop = this.PatientViewPlotModel.Series[2] as LineSeries;
 				TargetContour.Points.Clear();
-				GradingTop.Points.Clear();
 				GradingBottom.Points.Clear();
+				GradingTop.Points.Clear();
 				for (int i = 0; i < target.Count; i++)
 				{
 					// Each target sample is plotted 0.1 apart from X = 0, whatever x range
 					// generated it. A contour sampled from -40 therefore shows its x = 0 at plot X
 					// 4.0.
 					TargetContour.Points.Add(new DataPoint(i * 0.1, target[i]));
-					GradingTop.Points.Add(new DataPoint(i * 0.1, target[i] - GradingThreshold.Value));
-					GradingBottom.Points.Add(new DataPoint(i * 0.1, target[i] + GradingThreshold.Value));
+					GradingBottom.Points.Add(new DataPoint(i * 0.1, target[i] - GradingThreshold.Value));
+					GradingTop.Points.Add(new DataPoint(i * 0.1, target[i] + GradingThreshold.Value));
 				}
 				LoggingService.LogTargetContour(string.Join(",", target.Select(x => x.ToString()).ToArray()));
 				this.PatientViewPlotModel.InvalidatePlot(true);
@@ -242,10 +242,10 @@ namespace RecordingService
 		private (LineSeries, LineSeries, LineSeries, ScatterSeries) GetPlotComponents()
 		{
 			var TargetContour = this.PatientViewPlotModel.Series[0] as LineSeries;
-			var GradingTop = this.PatientViewPlotModel.Series[1] as LineSeries;
-			var GradingBottom = this.PatientViewPlotModel.Series[2] as LineSeries;
+			var GradingBottom = this.PatientViewPlotModel.Series[1] as LineSeries;
+			var GradingTop = this.PatientViewPlotModel.Series[2] as LineSeries;
 			var PitchPoints = this.PatientViewPlotModel.Series[3] as ScatterSeries;
-			return (TargetContour, GradingTop, GradingBottom, PitchPoints);
+			return (TargetContour, GradingBottom, GradingTop, PitchPoints);
 		}
 		private void ClearPlot()
 		{
@@ -522,7 +522,7 @@ namespace RecordingService
 			TTLService.Send(255);
 			LoggingService.LogMessage(2, (DateTime.Now - StartTime).TotalMilliseconds, "Task Finished");
 			FeedbackTimer.Start();
-			var (Target, Upper, Lower, RecordedPlots) = GetPlotComponents();
+			var (Target, Lower, Upper, RecordedPlots) = GetPlotComponents();
 			//Mask file 
 			var MaskFile = RecordedPlots.Points.Distinct().Skip(PitchDetectionFrequency).ToList();
 			// Keeps only band points whose X falls on the same spacing as the detected samples, so
@@ -531,8 +531,8 @@ namespace RecordingService
 			// Upper_GradingSegment comes from series 2 (target plus threshold) and
 			// Lower_GradingSegment from series 1 (target minus threshold). A sample counts only if
 			// it lies between them.
-			var Upper_GradingSegment = Lower.Points.Where(p => p.X % GradingInterval == 0).Skip(PitchDetectionFrequency).ToList();
-			var Lower_GradingSegment = Upper.Points.Where(p => p.X % GradingInterval == 0).Skip(PitchDetectionFrequency).ToList();
+			var Upper_GradingSegment = Upper.Points.Where(p => p.X % GradingInterval == 0).Skip(PitchDetectionFrequency).ToList();
+			var Lower_GradingSegment = Lower.Points.Where(p => p.X % GradingInterval == 0).Skip(PitchDetectionFrequency).ToList();
 			var Count = 0;
 			// Pairs are compared only up to the shorter list, but the rating still divides by the
 			// full sample count.
@@ -562,8 +562,8 @@ namespace RecordingService
 			{
 				Target.Points.Clear();
 				RecordedPlots.Points.Clear();
-				Lower.Points.Clear();
 				Upper.Points.Clear();
+				Lower.Points.Clear();
 				PatientPitchPoints.Clear();
 				//Reset patient recording annotations
 				while (PatientViewPlotModel.Annotations.Count > 2)
@@ -622,11 +622,11 @@ namespace RecordingService
 				if (ReplayPitchPoints.Count == 0)
 				{
 					PlayBackPitchReconstructionTimer.Stop();
-					var (Target, Upper, Lower, RecordedPlots) = GetPlotComponents();
+					var (Target, Lower, Upper, RecordedPlots) = GetPlotComponents();
 					Target.Points.Clear();
 					RecordedPlots.Points.Clear();
-					Lower.Points.Clear();
 					Upper.Points.Clear();
+					Lower.Points.Clear();
 					PatientPitchPoints.Clear();
 				}
 				else
@@ -649,11 +649,11 @@ namespace RecordingService
 				if (ReplayPitchPoints.Count == 0)
 				{
 					this.HighPrecisionTimer.Stop();
-					var (Target, Upper, Lower, RecordedPlots) = GetPlotComponents();
+					var (Target, Lower, Upper, RecordedPlots) = GetPlotComponents();
 					Target.Points.Clear();
 					RecordedPlots.Points.Clear();
-					Lower.Points.Clear();
 					Upper.Points.Clear();
+					Lower.Points.Clear();
 					PatientPitchPoints.Clear();
 				}
 				else
@@ -725,7 +725,7 @@ namespace RecordingService
 			if (OnTask && Visuals)
 			{
 				//Get Plot points from plot model
-				var (TargetContour, GradingTop, GradingBottom, PitchPoints) = GetPlotComponents();
+				var (TargetContour, GradingBottom, GradingTop, PitchPoints) = GetPlotComponents();
 				// X position of this sample on the 0–100 bottom axis. At 40 detections per second
 				// each sample advances 0.5, otherwise 1. The 45th sample at 40 Hz lands at X =
 				// 22.5.
@@ -740,7 +740,7 @@ namespace RecordingService
 						// Series 1 holds target minus GradingThreshold, so this branch fires when
 						// the pitch sits below the band. Series 2 holds target plus threshold, so
 						// the next branch fires above it. Pitch inside the band draws no arrow.
-						if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
+						if (CurrentPitch < GradingBottom.Points[(int)(index * 10)].Y)
 						{
 							this.PatientViewPlotModel.Annotations.Add(
 								new ArrowAnnotation
@@ -755,7 +755,7 @@ namespace RecordingService
 									LineStyle = OxyPlot.LineStyle.Solid
 								});
 						}
-						else if (CurrentPitch > GradingBottom.Points[(int)(index * 10)].Y)
+						else if (CurrentPitch > GradingTop.Points[(int)(index * 10)].Y)
 						{
 							this.PatientViewPlotModel.Annotations.Add(
 								new ArrowAnnotation
@@ -784,7 +784,7 @@ namespace RecordingService
 						case 4:
 							if (PatientPitchPoints.Count == 2 * PitchDetectionFrequency || PatientPitchPoints.Count == 3 * PitchDetectionFrequency)
 							{
-								if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
+								if (CurrentPitch < GradingBottom.Points[(int)(index * 10)].Y)
 								{
 									this.PatientViewPlotModel.Annotations.Add(
 										new ArrowAnnotation
@@ -799,7 +799,7 @@ namespace RecordingService
 											LineStyle = OxyPlot.LineStyle.Solid
 										});
 								}
-								else if (CurrentPitch > GradingBottom.Points[(int)(index * 10)].Y)
+								else if (CurrentPitch > GradingTop.Points[(int)(index * 10)].Y)
 								{
 									this.PatientViewPlotModel.Annotations.Add(
 										new ArrowAnnotation
@@ -819,7 +819,7 @@ namespace RecordingService
 						case 3:
 							if (PatientPitchPoints.Count == 2 * PitchDetectionFrequency || PatientPitchPoints.Count == 3 * PitchDetectionFrequency || PatientPitchPoints.Count == 4 * PitchDetectionFrequency)
 							{
-								if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
+								if (CurrentPitch < GradingBottom.Points[(int)(index * 10)].Y)
 								{
 									this.PatientViewPlotModel.Annotations.Add(
 										new ArrowAnnotation
@@ -834,7 +834,7 @@ namespace RecordingService
 											LineStyle = OxyPlot.LineStyle.Solid
 										});
 								}
-								else if (CurrentPitch > GradingBottom.Points[(int)(index * 10)].Y)
+								else if (CurrentPitch > GradingTop.Points[(int)(index * 10)].Y)
 								{
 									this.PatientViewPlotModel.Annotations.Add(
 										new ArrowAnnotation
@@ -856,7 +856,7 @@ namespace RecordingService
 							// 15 the check is against 52.
 							if (PatientPitchPoints.Count == 2 * PitchDetectionFrequency || PatientPitchPoints.Count == 3 * PitchDetectionFrequency || PatientPitchPoints.Count == (int)(3.5 * PitchDetectionFrequency) || PatientPitchPoints.Count == (int)(4.5 * PitchDetectionFrequency))
 							{
-								if (CurrentPitch < GradingTop.Points[(int)(index * 10)].Y)
+								if (CurrentPitch < GradingBottom.Points[(int)(index * 10)].Y)
 								{
 									this.PatientViewPlotModel.Annotations.Add(
 										new ArrowAnnotation
@@ -871,7 +871,7 @@ namespace RecordingService
 											LineStyle = OxyPlot.LineStyle.Solid
 										});
 								}
-								else if (CurrentPitch > GradingBottom.Points[(int)(index * 10)].Y)
+								else if (CurrentPitch > GradingTop.Points[(int)(index * 10)].Y)
 								{
 									this.PatientViewPlotModel.Annotations.Add(
 										new ArrowAnnotation
@@ -983,14 +983,14 @@ namespace RecordingService
 		public void Stop()
 		{
 			//Clear Data
-			var (Target, GradingTop, GradingBottom, PitchPoints) = GetPlotComponents();
+			var (Target, GradingBottom, GradingTop, PitchPoints) = GetPlotComponents();
 			lock (_lock)
 			{
 				OnTask = false;
 				Target.Points.Clear();
 				PitchPoints.Points.Clear();
-				GradingBottom.Points.Clear();
 				GradingTop.Points.Clear();
+				GradingBottom.Points.Clear();
 				ReplayPitchPoints.Clear();
 				PatientPitchPoints.Clear();
 				//Reset patient recording annotations
@@ -1048,11 +1048,11 @@ namespace RecordingService
 
 		private void DisposePlayback()
 		{
-			var (Target, GradingTop, GradingBottom, PitchPoints) = GetPlotComponents();
+			var (Target, GradingBottom, GradingTop, PitchPoints) = GetPlotComponents();
 			Target.Points.Clear();
 			PitchPoints.Points.Clear();
-			GradingBottom.Points.Clear();
 			GradingTop.Points.Clear();
+			GradingBottom.Points.Clear();
 			PatientPitchPoints.Clear();
 			CheckFinished();
 			PlaybackTimer.Stop();
